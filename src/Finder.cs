@@ -1,13 +1,13 @@
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Hashing;
 
 public class Finder
 {
     public Dictionary<string, Item> Files = new Dictionary<string, Item>();
     public Dictionary<uint, List<Item>> Duplicates = new Dictionary<uint, List<Item>>();
     /// <summary>
-    /// Only the first 65535 bytes get hashed, so equal-size files that differ later still count as
-    /// duplicates.
+    /// The whole file gets hashed, 65535 bytes at a time.
     /// </summary>
     byte[] buffer = new byte[0xffff];
     public int FolderCount = 0;
@@ -164,9 +164,13 @@ public class Finder
         FileStream fs = File.OpenRead(path);
         try
         {
-            // The hash covers only what this single Read returned.
-            int read = fs.Read(buffer, 0, buffer.Length);
-            return Crc32.GetHash(buffer, read);
+            Crc32 crc = new Crc32();
+            int read;
+            while ((read = fs.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                crc.Append(new System.ReadOnlySpan<byte>(buffer, 0, read));
+            }
+            return crc.GetCurrentHashAsUInt32();
         }
         finally
         {

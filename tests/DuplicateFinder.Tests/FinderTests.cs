@@ -76,7 +76,7 @@ public class FinderTests : IDisposable
     }
 
     [Fact]
-    public void CheckDuplicatesHashesTheFirst65535BytesAndClearsMarks()
+    public void CheckDuplicatesHashesWholeFilesAndClearsMarks()
     {
         string a = Write("a", new string('x', 70000) + "a");
         Write("b", new string('x', 70000) + "b");
@@ -85,7 +85,7 @@ public class FinderTests : IDisposable
         new List<int>(finder.CheckDuplicates());
         finder.ApplyChanges();
         Assert.True(File.Exists(a));
-        Assert.Single(finder.Duplicates);
+        Assert.Empty(finder.Duplicates);
     }
 
     [Fact]
