@@ -132,8 +132,16 @@ public class Finder
                 foreach (Item item in sameSize)
                 {
                     // The checksum is cached on the item and reused by later scans.
-                    if (item.Crc32 == null)
-                        item.Crc32 = FindCrc32(item.Path);
+                    try
+                    {
+                        if (item.Crc32 == null)
+                            item.Crc32 = FindCrc32(item.Path);
+                    }
+                    catch
+                    {
+                        // An unreadable file is left out; the next check tries it again.
+                        continue;
+                    }
 
                     if (!dict.ContainsKey(item.Crc32.Value))
                     {

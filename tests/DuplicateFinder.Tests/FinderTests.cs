@@ -46,13 +46,17 @@ public class FinderTests : IDisposable
     }
 
     [Fact]
-    public void CheckDuplicatesGroupsEqualSizeAndContentOnly()
+    public void CheckDuplicatesGroupsEqualSizeAndContentOnlyAndSkipsLockedFiles()
     {
         string a = Write("a", "same");
         string b = Write("b", "same");
-        Write("c", "diff");
+        string c = Write("c", "diff");
         Write("d", "longer");
-        Finder finder = Scan();
+        Finder finder;
+        using (new FileStream(c, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            finder = Scan();
+        }
         uint? id = finder.Files[a].DuplicateId;
         Assert.Equal(id, finder.Files[b].DuplicateId);
         Assert.Equal(2, finder.Duplicates[id.Value].Count);
