@@ -94,9 +94,9 @@ public class Finder
 
         if (item.DuplicateId != null)
         {
-            List<Item> l = Duplicates[item.DuplicateId.Value];
-            l.Remove(item);
-            if (l.Count == 0)
+            List<Item> group = Duplicates[item.DuplicateId.Value];
+            group.Remove(item);
+            if (group.Count == 0)
             {
                 Duplicates.Remove(item.DuplicateId.Value);
             }
@@ -156,9 +156,9 @@ public class Finder
                     {
                         // The counter spans all size groups, keeping each id unique within a scan.
                         Duplicates[counter] = same;
-                        foreach (Item in2 in same)
+                        foreach (Item item in same)
                         {
-                            in2.DuplicateId = counter;
+                            item.DuplicateId = counter;
                         }
                         counter++;
                     }
